@@ -1,5 +1,3 @@
-using PelraNia.Models;
-
 namespace PelraNia.Communication.Models;
 
 /// <summary>
