@@ -98,7 +98,7 @@ public sealed class AliasFileManager
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 
         var tmp = path + ".tmp";
-        File.WriteAllText(tmp, content, Encoding.UTF8);
+        File.WriteAllText(tmp, content, new UTF8Encoding(false));
 
         // File.Move with overwrite:true is atomic on NTFS
         File.Move(tmp, path, overwrite: true);

@@ -1,5 +1,6 @@
 using System.Net.NetworkInformation;
 using Microsoft.Extensions.Options;
+using PelraNia.Communication.Enums;
 using PelraNia.Communication.Models;
 using PelraNia.Service.Config;
 using PelraNia.Service.Services;
@@ -102,7 +103,7 @@ public sealed class ApacheModule
 
     public ApacheConfigSnapshot Config => new(
         ServerRoot: _configManager.ServerRoot,
-        Listen: _configManager.Listen,
+        ListenPort: _configManager.Listen,
         Modules: _configManager.Modules,
         ProjectRoot: _configManager.ProjectRoot);
 
@@ -255,9 +256,9 @@ public sealed class ApacheModule
 
                     // 3. Construct ProjectState
                     projectAliases[appName] = new ProjectState(
-                       Project: appName,
-                       State: ServiceState.Running,
-                       PHPVersion: _projectService.GetPHPVersion(appName) ?? "x.y.z",
+                       AppName: appName,
+                       Status: ServiceState.Running,
+                       PhpVersion: _projectService.GetPHPVersion(appName) ?? "x.y.z",
                        Aliases: [.. entries]
                    );
                 }

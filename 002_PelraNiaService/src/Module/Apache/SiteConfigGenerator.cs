@@ -217,7 +217,7 @@ public sealed class SiteConfigGenerator
 
         try
         {
-            File.WriteAllText(tmpPath, content, System.Text.Encoding.UTF8);
+            File.WriteAllText(tmpPath, content, new System.Text.UTF8Encoding(false));
             File.Move(tmpPath, targetPath, overwrite: true);
         }
         catch
