@@ -7,6 +7,11 @@ public sealed class AppSettings
 {
     public string BaseDirectory { get; set; } = string.Empty;
     public DirectorySettings Directories { get; set; } = new();
+
+    /// <summary>
+    /// The absolute path of the generated configuration's folder.
+    /// </summary>
+    public string ConfigDirectory => Path.Combine(Path.GetFullPath(BaseDirectory), Directories.Config);
 }
 
 public sealed class DirectorySettings

@@ -35,8 +35,7 @@ public sealed class Supervisor
         _phpConfigManager = phpConfigManager;
         _extensionSync = extensionSync;
         _logger = logger;
-        var configDir = Path.Combine(Path.GetFullPath(appSettings.Value.BaseDirectory), appSettings.Value.Directories.Config);
-        _apacheConfigDir = Path.GetFullPath(Path.Combine(configDir, "apache"));
+        _apacheConfigDir = Path.GetFullPath(Path.Combine(appSettings.Value.ConfigDirectory, "apache"));
     }
 
     public async Task StartAsync(CancellationToken ct)

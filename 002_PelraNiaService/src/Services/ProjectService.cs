@@ -34,8 +34,7 @@ public sealed class ProjectService
         _siteConfigGenerator = siteConfigGenerator;
         _aliasFileManager = aliasFileManager;
         _logger = logger;
-        var configDir = Path.Combine(Path.GetFullPath(appSettings.Value.BaseDirectory), appSettings.Value.Directories.Config);
-        _registryFile = Path.GetFullPath(Path.Combine(configDir, "projects.json"));
+        _registryFile = Path.GetFullPath(Path.Combine(appSettings.Value.ConfigDirectory, "projects.json"));
         _projects = File.Exists(_registryFile)
             ? JsonSerializer.Deserialize<List<ProjectConfig>>(File.ReadAllText(_registryFile), PipeJsonOptions.Options) ?? []
             : [];

@@ -19,8 +19,7 @@ public sealed class ApacheProcess
     public ApacheProcess(IOptions<AppSettings> appSettings, ProcessManager processManager)
     {
         _processManager = processManager;
-        var configDir = Path.Combine(Path.GetFullPath(appSettings.Value.BaseDirectory), appSettings.Value.Directories.Config);
-        _httpdConf = Path.GetFullPath(Path.Combine(configDir, "apache", "httpd.conf"));
+        _httpdConf = Path.GetFullPath(Path.Combine(appSettings.Value.ConfigDirectory, "apache", "httpd.conf"));
     }
 
     public void SetExecutablePath(string path) => _executablePath = path;

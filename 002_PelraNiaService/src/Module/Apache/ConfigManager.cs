@@ -23,8 +23,7 @@ public sealed class ConfigManager
     public ConfigManager(IOptions<AppSettings> appSettings, ILogger<ConfigManager> logger)
     {
         _logger = logger;
-        var configDir = Path.Combine(Path.GetFullPath(appSettings.Value.BaseDirectory), appSettings.Value.Directories.Config);
-        _httpdConf = Path.GetFullPath(Path.Combine(configDir, "apache", "httpd.conf"));
+        _httpdConf = Path.GetFullPath(Path.Combine(appSettings.Value.ConfigDirectory, "apache", "httpd.conf"));
     }
 
     public string ServerRoot { get; private set; } = string.Empty;

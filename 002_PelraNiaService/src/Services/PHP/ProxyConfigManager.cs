@@ -17,8 +17,7 @@ public sealed class ProxyConfigManager
 
     public ProxyConfigManager(IOptions<AppSettings> appSettings)
     {
-        var configDir = Path.Combine(Path.GetFullPath(appSettings.Value.BaseDirectory), appSettings.Value.Directories.Config);
-        _portsFile = Path.GetFullPath(Path.Combine(configDir, "apache", "php_ports.conf"));
+        _portsFile = Path.GetFullPath(Path.Combine(appSettings.Value.ConfigDirectory, "apache", "php_ports.conf"));
     }
 
     /// <summary>
