@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -108,8 +109,7 @@ public sealed class PipeTestClient : IAsyncDisposable
 {
     private readonly PipeSession _session;
     private readonly Channel<PipeEvent> _events = Channel.CreateUnbounded<PipeEvent>();
-    private readonly Dictionary<string, TaskCompletionSource<PipeResponse>> _pending = new();
-    private readonly Dictionary<string, PipeResponse> _early = new();
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<PipeResponse>> _pending = new();
     private readonly Task _reader;
 
     private PipeTestClient(PipeSession session)
@@ -124,14 +124,8 @@ public sealed class PipeTestClient : IAsyncDisposable
     public async Task<PipeResponse> SendAsync(CommandType command, string? target = null, object? payload = null)
     {
         var element = payload is null ? (System.Text.Json.JsonElement?)null : PipeJsonOptions.ToElement(payload);
-        var tcs = new TaskCompletionSource<PipeResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
         var id = await _session.SendCommandAsync(new PipeCommand(command, target, element));
-        lock (_pending)
-        {
-            if (_early.Remove(id, out var early)) return early;
-            _pending[id] = tcs;
-        }
-        return await tcs.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        return await Pending(id).Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
     /// <summary>
@@ -151,6 +145,12 @@ public sealed class PipeTestClient : IAsyncDisposable
     public async Task<SystemState> StateAsync()
         => (await NextEventAsync(EventType.StateSync)).GetPayload<SystemState>()!;
 
+    /// <summary>
+    /// Whichever of the reader and the sender comes first creates the entry.
+    /// </summary>
+    private TaskCompletionSource<PipeResponse> Pending(string correlationId)
+        => _pending.GetOrAdd(correlationId, _ => new(TaskCreationOptions.RunContinuationsAsynchronously));
+
     private async Task ReadLoopAsync()
     {
         while (await _session.ReadAsync(CancellationToken.None) is { } envelope)
@@ -158,12 +158,7 @@ public sealed class PipeTestClient : IAsyncDisposable
             if (envelope.Kind == MessageKind.Event)
                 _events.Writer.TryWrite(envelope.GetPayload<PipeEvent>()!);
             else
-                lock (_pending)
-                {
-                    var response = envelope.GetPayload<PipeResponse>()!;
-                    if (_pending.Remove(envelope.CorrelationId, out var tcs)) tcs.SetResult(response);
-                    else _early[envelope.CorrelationId] = response;
-                }
+                Pending(envelope.CorrelationId).SetResult(envelope.GetPayload<PipeResponse>()!);
         }
         _events.Writer.TryComplete();
     }
