@@ -116,11 +116,14 @@ public sealed class ServiceTests(ServiceFixture fixture)
         File.WriteAllText(Path.Combine(fixture.BaseDir, "www", "alpha", "index.php"), "<?php echo 'from ' . basename(__DIR__);");
         var port = (await client.StateAsync()).ApacheConfig.ListenPort;
         Assert.Equal("from alpha", await GetUntilOkAsync($"http://127.0.0.1:{port}/alpha/"));
+        Assert.True((await client.SendAsync(CommandType.CreateProject, "my site", new ProjectDraft("my site", "8.4.18"))).Success);
+        File.WriteAllText(Path.Combine(fixture.BaseDir, "www", "my site", "index.php"), "<?php echo 'from ' . basename(__DIR__);");
+        Assert.Equal("from my site", await GetUntilOkAsync($"http://127.0.0.1:{port}/my%20site/"));
 
         var added = await client.SendAsync(CommandType.AddAlias, "alpha", new[] { new AliasEntry("public", "public", Actions.Add) });
         Assert.Contains(added.GetPayload<ProjectState>()!.Aliases, a => a.AliasName == "/alpha/public");
         var aliases = File.ReadAllLines(ConfigFile("alias", "rentarel.conf")).Where(l => l.StartsWith("Alias ")).ToList();
-        Assert.True(aliases.FindIndex(l => l.StartsWith("Alias /alpha/public ")) < aliases.FindIndex(l => l.StartsWith("Alias /alpha ")));
+        Assert.True(aliases.FindIndex(l => l.StartsWith("Alias \"/alpha/public\" ")) < aliases.FindIndex(l => l.StartsWith("Alias \"/alpha\" ")));
         await client.SendAsync(CommandType.AddAlias, "alpha", new[] { new AliasEntry("/alpha/public", "public", Actions.Remove) });
         Assert.DoesNotContain("/alpha/public", File.ReadAllText(ConfigFile("alias", "rentarel.conf")));
 

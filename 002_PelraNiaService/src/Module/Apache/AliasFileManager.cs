@@ -78,7 +78,7 @@ public sealed class AliasFileManager
         sb.AppendLine();
 
         foreach (var entry in entries)
-            sb.AppendLine($"Alias {entry.Alias} \"{entry.Target}\"");
+            sb.AppendLine($"Alias \"{entry.Alias}\" \"{entry.Target}\"");
 
         return sb.ToString();
     }

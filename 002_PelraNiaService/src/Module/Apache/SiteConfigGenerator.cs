@@ -119,8 +119,8 @@ public sealed class SiteConfigGenerator
     {
         // Path segment used in the regex — must match the actual subfolder name.
         // Trim trailing slashes and ensure forward slashes for Apache compatibility.
-        string regexPath = app.FolderName.TrimEnd('/');
-        regexPath = regexPath.Replace('\\', '/');
+        string regexPath = app.FolderName.Replace('\\', '/');
+        regexPath = regexPath.TrimEnd('/');
 
         string aliasUri = "/" + app.FolderName.TrimStart('/');
 
@@ -136,7 +136,7 @@ public sealed class SiteConfigGenerator
 
         sb.AppendLine($"<Directory \"${{PROJROOT}}/{regexPath}/\">");
         sb.AppendLine("    RewriteEngine On");
-        sb.AppendLine($"    RewriteBase {aliasUri}");
+        sb.AppendLine($"    RewriteBase \"{aliasUri}\"");
         sb.AppendLine("    RewriteCond %{REQUEST_FILENAME} !-f");
         sb.AppendLine("    RewriteCond %{REQUEST_FILENAME} !-d");
         sb.AppendLine("    RewriteRule ^(.*)$ index.php?/$1 [L,QSA]");

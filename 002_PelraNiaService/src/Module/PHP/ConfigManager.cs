@@ -177,6 +177,11 @@ public sealed class ConfigManager
             removedDlls ??= new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             var seenExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // The extension lines as ParseLines finds them, so that a lone one (explanatory text)
+            // is left as it is, as it was left out when parsing.
+            var extLines = Enumerable.Range(0, lines.Length)
+                .Where(n => ExtensionPattern.IsMatch(lines[n].Trim()))
+                .ToHashSet();
             int dynExtLine = -1;
             int modSetLine = -1;
 
@@ -199,6 +204,8 @@ public sealed class ConfigManager
                 var extMatch = ExtensionPattern.Match(trimmed);
                 if (extMatch.Success)
                 {
+                    if (!Enumerable.Range(i - ProximityWindow, ProximityWindow * 2 + 1).Any(n => n != i && extLines.Contains(n)))
+                        continue;
                     string extName = ExtensionDllHelper.NormaliseIniName(extMatch.Groups[2].Value);
                     seenExtensions.Add(extName);
                     // This indexer throws if the version was never parsed or synced, so
@@ -263,10 +270,21 @@ public sealed class ConfigManager
         finally { _lock.Release(); }
     }
 
+    /// <summary>
+    /// Copies taken under the lock, so a caller never enumerates a table that a sync or read is
+    /// changing.
+    /// </summary>
     public PhpConfigSnapshot GetSnapshot(string version)
-        => new(
-            Extensions.TryGetValue(version, out var ext) ? ext : new(),
-            Scalars.TryGetValue(version, out var scr) ? scr : new());
+    {
+        _lock.Wait();
+        try
+        {
+            return new(
+                Extensions.TryGetValue(version, out var ext) ? new Dictionary<string, bool>(ext, ext.Comparer) : new(),
+                Scalars.TryGetValue(version, out var scr) ? new Dictionary<string, string>(scr, scr.Comparer) : new());
+        }
+        finally { _lock.Release(); }
+    }
 
     //
     // ── Private ───────────────────────────────────────────────────────────────

@@ -119,10 +119,13 @@ public sealed class ExtensionSyncService : IAsyncDisposable
 
         lock (_debounceLock)
         {
-            // Pending sources are disposed without being cancelled; a delay already waiting on one
-            // is not woken by this.
-            foreach (var cts in _pendingDebounce.Values)
+            // Pending sources are cancelled before they are disposed, so a delay already waiting on
+            // one ends quietly. A cancelled task may remove its own entry at once, hence the copy.
+            foreach (var cts in _pendingDebounce.Values.ToList())
+            {
+                cts.Cancel();
                 cts.Dispose();
+            }
             _pendingDebounce.Clear();
         }
 
@@ -189,6 +192,7 @@ public sealed class ExtensionSyncService : IAsyncDisposable
     private void ScheduleDebounced(string version, string extDir)
     {
         CancellationTokenSource newCts;
+        CancellationToken token;
 
         lock (_debounceLock)
         {
@@ -201,6 +205,9 @@ public sealed class ExtensionSyncService : IAsyncDisposable
             }
 
             newCts = new CancellationTokenSource();
+            // Taken while the source is alive: a newer event may cancel and dispose it before the
+            // task below starts.
+            token = newCts.Token;
             _pendingDebounce[version] = newCts;
         }
 
@@ -210,11 +217,11 @@ public sealed class ExtensionSyncService : IAsyncDisposable
         {
             try
             {
-                await Task.Delay(DebounceDelay, newCts.Token);
+                await Task.Delay(DebounceDelay, token);
 
-                await SyncVersionAsync(version, extDir, newCts.Token);
+                await SyncVersionAsync(version, extDir, token);
                 // Only this version's file is rewritten, unlike the full write done at startup.
-                await _configManager.WriteVersionAsync(version, newCts.Token);
+                await _configManager.WriteVersionAsync(version, token);
 
                 _logger.LogInformation("[{Version}] php.ini updated after DLL change.", version);
             }
