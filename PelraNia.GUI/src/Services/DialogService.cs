@@ -11,9 +11,9 @@ public sealed class DialogService : IDialogService
 {
     private readonly ISystemStateProvider _stateProvider;
 
-    public DialogService(ISystemStateProvider _stateProvider)
+    public DialogService(ISystemStateProvider stateProvider)
     {
-        this._stateProvider = _stateProvider;
+        this._stateProvider = stateProvider;
     }
 
     public ProjectDraft? ShowNewProjectDialog(IReadOnlyCollection<string> existingNames)

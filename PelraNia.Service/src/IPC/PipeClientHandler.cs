@@ -17,12 +17,12 @@ public sealed class PipeClientHandler
     private readonly CommandDispatcher  _dispatcher;
     private readonly SemaphoreSlim      _writeLock;
 
-    public PipeClientHandler(PipeSession _session, ILogger _logger, Action<Guid> _onDisconnected, Func<PipeEvent, Task> _broadcast, CommandDispatcher dispatcher)
+    public PipeClientHandler(PipeSession session, ILogger logger, Action<Guid> onDisconnected, Func<PipeEvent, Task> broadcast, CommandDispatcher dispatcher)
     {
-        this._session = _session;
-        this._logger = _logger;
-        this._onDisconnected = _onDisconnected;
-        this._broadcast = _broadcast;
+        this._session = session;
+        this._logger = logger;
+        this._onDisconnected = onDisconnected;
+        this._broadcast = broadcast;
         this._dispatcher = dispatcher;
 
         Id = Guid.NewGuid();

@@ -14,16 +14,16 @@ namespace PelraNia.Service.IPC.Commands;
 public sealed class OpenProjectShell : ICommandHandler
 {
     private ProjectService     projectService;
-    private PhpModule           PhpService;
+    private PhpModule           phpModule;
 
     /// <param name="projectService">The project service instance.</param>
-    /// <param name="phpService">The PHP module instance.</param>
+    /// <param name="phpModule">The PHP module instance.</param>
     public OpenProjectShell(
         ProjectService     projectService,
-        PhpModule           phpService)
+        PhpModule           phpModule)
     {
         this.projectService = projectService;
-        PhpService = phpService;
+        this.phpModule = phpModule;
     }
 
     /// <inheritdoc />
@@ -43,14 +43,14 @@ public sealed class OpenProjectShell : ICommandHandler
         // The project path and the PHP version are both looked up by the same name, so a PHP
         // binary directory is always returned for the project's own version.
         var projectPath = projectService.GetPath(projectToShell);
-        var phpPath = PhpService.GetPath(projectService.GetPHPVersion(projectToShell));
+        var phpPath = phpModule.GetPath(projectService.GetPHPVersion(projectToShell));
 
-        var json = new ShellConfig
+        var shellConfig = new ShellConfig
         {
             WorkingDirectory = projectPath,
             PhpBinaryDir = phpPath
         };
 
-        return PipeResponse.Ok(json);
+        return PipeResponse.Ok(shellConfig);
     }
 }

@@ -16,7 +16,7 @@ public sealed class ApacheModule
 {
     private readonly IOptions<AppSettings> _appSettings;
     private readonly IOptionsMonitor<ProgramSettings> _programSettings;
-    private readonly PhpModule _phpService;
+    private readonly PhpModule _phpModule;
     private readonly ProjectService _projectService;
     private readonly ConfigManager _configManager;
     private readonly ProxyConfigManager _proxyConfigManager;
@@ -34,7 +34,7 @@ public sealed class ApacheModule
     public ApacheModule(
         IOptions<AppSettings> appSettings,
         IOptionsMonitor<ProgramSettings> programSettings,
-        PhpModule phpService,
+        PhpModule phpModule,
         ProjectService projectService,
         ConfigManager configManager,
         ProxyConfigManager proxyConfigManager,
@@ -44,7 +44,7 @@ public sealed class ApacheModule
     {
         _appSettings = appSettings;
         _programSettings = programSettings;
-        _phpService = phpService;
+        _phpModule = phpModule;
         _projectService = projectService;
         _configManager = configManager;
         _proxyConfigManager = proxyConfigManager;
@@ -60,7 +60,7 @@ public sealed class ApacheModule
         var httpdExe = ResolveHttpdExe();
         _process.SetExecutablePath(httpdExe);
 
-        var tasks = _phpService.Versions.Select(async v =>
+        var tasks = _phpModule.Versions.Select(async v =>
         {
             // The key is the first two digits of the version with dots removed, e.g. "8.4.18"
             // becomes "84". A name with fewer than two digits makes Substring throw.

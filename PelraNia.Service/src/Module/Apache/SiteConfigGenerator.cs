@@ -29,8 +29,8 @@ public sealed class SiteConfigGenerator
         _logger  = logger;
 
         string baseDir = Path.GetFullPath(appSettings.Value.BaseDirectory);
-        string folderDir = Path.Combine(baseDir, appSettings.Value.Directories.Config);
-        _siteEnableDir = Path.GetFullPath(Path.Combine(folderDir, "apache", "sites-enabled"));
+        string configDir = Path.Combine(baseDir, appSettings.Value.Directories.Config);
+        _siteEnableDir = Path.GetFullPath(Path.Combine(configDir, "apache", "sites-enabled"));
     }
 
     // -------------------------------------------------------------------------

@@ -333,7 +333,7 @@ public sealed class ConfigManager
         }
 
         // keep only extensions that have another extension line nearby
-        var commentedIndices = buffered.Select(c => c.LineIndex).ToHashSet();
+        var extensionIndices = buffered.Select(c => c.LineIndex).ToHashSet();
 
         // An extension line is kept only if another extension line (commented or not) lies within
         // 3 lines on either side, so a lone "extension=" mention, e.g. in explanatory text, is
@@ -341,11 +341,11 @@ public sealed class ConfigManager
         // none between 37 and 43 is dropped.
         foreach (var (lineIndex, extName, isEnabled) in buffered)
         {
-            bool hasCommentNear = Enumerable.Range(lineIndex - ProximityWindow, ProximityWindow * 2 + 1)
+            bool hasExtensionNear = Enumerable.Range(lineIndex - ProximityWindow, ProximityWindow * 2 + 1)
                 .Where(n => n != lineIndex)
-                .Any(commentedIndices.Contains);
+                .Any(extensionIndices.Contains);
 
-            if (hasCommentNear)
+            if (hasExtensionNear)
                 Extensions[version][extName] = isEnabled;
         }
     }
