@@ -30,7 +30,7 @@ public sealed class DialogService : IDialogService
         // Owning the main window keeps the modal dialog centred over and above it.
         var dialog = new NewProjectDialog(viewModel)
         {
-            Owner = System.Windows.Application.Current.MainWindow
+            Owner = Application.Current.MainWindow
         };
 
         // ShowDialog returns null or false on cancel or close, so only an explicit true yields the
@@ -48,7 +48,7 @@ public sealed class DialogService : IDialogService
             Path.Combine(_stateProvider.AvailableBasePath, projectName), existingAliases);
         var dialog = new AliasManagerDialog(viewModel)
         {
-            Owner = System.Windows.Application.Current.MainWindow
+            Owner = Application.Current.MainWindow
         };
 
         return dialog.ShowDialog() == true ? viewModel.Result : null;
@@ -58,7 +58,7 @@ public sealed class DialogService : IDialogService
     {
         var dialog = new DeleteConfirmationDialog(new DeleteConfirmationViewModel(projectName))
         {
-            Owner = System.Windows.Application.Current.MainWindow
+            Owner = Application.Current.MainWindow
         };
 
         return dialog.ShowDialog() == true;

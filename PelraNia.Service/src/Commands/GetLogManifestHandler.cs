@@ -17,12 +17,12 @@ public sealed class GetLogManifestHandler : ICommandHandler
 {
     private readonly IOptions<AppSettings>           _appSettings;
     private readonly IOptionsMonitor<ProgramSettings> _programSettings;
-    private readonly Microsoft.Extensions.Logging.ILogger<GetLogManifestHandler> _logger;
+    private readonly ILogger<GetLogManifestHandler> _logger;
 
     public GetLogManifestHandler(
         IOptions<AppSettings>            appSettings,
         IOptionsMonitor<ProgramSettings> programSettings,
-        Microsoft.Extensions.Logging.ILogger<GetLogManifestHandler> logger)
+        ILogger<GetLogManifestHandler> logger)
     {
         _appSettings     = appSettings;
         _programSettings = programSettings;

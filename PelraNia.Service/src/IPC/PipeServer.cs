@@ -28,7 +28,7 @@ public sealed class PipeServer
     
     public async Task StartAsync(CancellationToken ct)
     {
-        _logger.LogInformation("PipeServer iniciado em '{PipeName}'", "PelraNiaService");
+        _logger.LogInformation("PipeServer iniciado em '{PipeName}'", PipeServerFactory.PipeName);
 
         while (!ct.IsCancellationRequested)
         {
@@ -88,12 +88,10 @@ public sealed class PipeServer
             {
                 case ServiceState.Running:
                     // A missing PID is sent as -1, so clients always get an integer.
-                    var pid1 = status.Pid ?? -1;
-                    _ = BroadcastAsync(PipeEvent.From<int>(EventType.ProcessStarted, NormalizeProcessId(e.ProcessId), pid1));
+                    _ = BroadcastAsync(PipeEvent.From<int>(EventType.ProcessStarted, processName, status.Pid ?? -1));
                     break;
                 case ServiceState.Stopped:
-                    var pid2 = status.Pid ?? -1;
-                    _ = BroadcastAsync(PipeEvent.From<int>(EventType.ProcessStopped, NormalizeProcessId(e.ProcessId), pid2));
+                    _ = BroadcastAsync(PipeEvent.From<int>(EventType.ProcessStopped, processName, status.Pid ?? -1));
                     break;
             }
         };
@@ -101,7 +99,7 @@ public sealed class PipeServer
         processManager.ProcessCrashed += (_, e) =>
         {
             string processName = NormalizeProcessId(e.ProcessId);
-            _ = BroadcastAsync(PipeEvent.From<int>(EventType.ProcessCrashed, NormalizeProcessId(e.ProcessId), e.ExitCode));
+            _ = BroadcastAsync(PipeEvent.From<int>(EventType.ProcessCrashed, processName, e.ExitCode));
         };
     }
 

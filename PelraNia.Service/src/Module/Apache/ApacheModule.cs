@@ -250,7 +250,7 @@ public sealed class ApacheModule
                     // different projects share each other's aliases.
                     var appGlobalAliases = globalAliases.Where(g =>
                     g.AliasName.EndsWith("/" + appName, StringComparison.OrdinalIgnoreCase) ||
-                    g.AliasName.EndsWith("\\" + appName, StringComparison.OrdinalIgnoreCase)).Select(g => g);
+                    g.AliasName.EndsWith("\\" + appName, StringComparison.OrdinalIgnoreCase));
 
                     entries.UnionWith(appGlobalAliases);
 
