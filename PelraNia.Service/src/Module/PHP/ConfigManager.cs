@@ -280,8 +280,8 @@ public sealed class ConfigManager
         try
         {
             return new(
-                Extensions.TryGetValue(version, out var ext) ? new Dictionary<string, bool>(ext, ext.Comparer) : new(),
-                Scalars.TryGetValue(version, out var scr) ? new Dictionary<string, string>(scr, scr.Comparer) : new());
+                Extensions.TryGetValue(version, out var extensions) ? new Dictionary<string, bool>(extensions, extensions.Comparer) : new(),
+                Scalars.TryGetValue(version, out var scalars) ? new Dictionary<string, string>(scalars, scalars.Comparer) : new());
         }
         finally { _lock.Release(); }
     }
